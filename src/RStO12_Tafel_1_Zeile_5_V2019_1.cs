@@ -115,11 +115,14 @@ namespace Subassembly {
       CompilerResults results;
       using (CSharpCodeProvider cs = new CSharpCodeProvider()) {
         results = cs.CompileAssemblyFromSource(objCompilerParams, sourceCodes);
-        // The compiler error collection is appended to the message so the cause reaches whoever
+        // The text of each compiler error is appended to the message so the cause reaches whoever
         // catches the type initialization failure.
         if (results.Errors.HasErrors) {
           // if there are errors when compiling codes, there is nothing that we can do.
-          throw new System.ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+          string errors = "";
+          foreach (CompilerError error in results.Errors)
+            errors += Environment.NewLine + error.ToString();
+          throw new System.ApplicationException("Failed to compile assembly from source!" + errors);
         }
       }
     }

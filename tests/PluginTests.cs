@@ -79,5 +79,14 @@ namespace Tests {
       Assert.Equal(0, exitCode);
       Assert.Equal(changeShows, output.Contains("changed Draw"));
     }
+
+    [Fact]
+    public void ATemplateThatDoesNotCompileFailsWithTheCompilersErrors() {
+      File.WriteAllText(Template, File.ReadAllText(Template).Replace("%SubassemblyClassName_Proxy%", "%SubassemblyClassName%"));
+      var (exitCode, output) = Run();
+      Assert.NotEqual(0, exitCode);
+      Assert.Contains("Failed to compile assembly from source!", output);
+      Assert.Matches(@"error CS\d+", output);
+    }
   }
 }
