@@ -104,7 +104,9 @@ namespace Subassembly {
         // The proxy instance is static, so every wrapper instance forwards to this single object.
         _subassemblyProxy = Activator.CreateInstance(subassemblyProxyType);
       }
-      catch (Exception) {
+      catch (Exception e) {
+        // The cause goes on to whoever catches the type initialization failure.
+        throw new System.ApplicationException("Failed to load the proxy from " + dllFile + "!", e);
       }
     }
 

@@ -80,13 +80,17 @@ namespace Tests {
       Assert.Equal(changeShows, output.Contains("changed Draw"));
     }
 
-    [Fact]
-    public void ATemplateThatDoesNotCompileFailsWithTheCompilersErrors() {
-      File.WriteAllText(Template, File.ReadAllText(Template).Replace("%SubassemblyClassName_Proxy%", "%SubassemblyClassName%"));
+    // A template that does not compile, or whose proxy lacks the class that is looked up, fails
+    // with the cause and not with a null reference in the first call.
+    [Theory]
+    [InlineData("%SubassemblyClassName_Proxy%", "%SubassemblyClassName%", "Failed to compile assembly from source!", @"error CS\d+")]
+    [InlineData("namespace ", "namespace Other.", "Failed to load the proxy from ", "TypeLoadException")]
+    public void ATemplateThatFailsShowsTheCause(string text, string replacement, string message, string cause) {
+      File.WriteAllText(Template, File.ReadAllText(Template).Replace(text, replacement));
       var (exitCode, output) = Run();
       Assert.NotEqual(0, exitCode);
-      Assert.Contains("Failed to compile assembly from source!", output);
-      Assert.Matches(@"error CS\d+", output);
+      Assert.Contains(message, output);
+      Assert.Matches(cause, output);
     }
   }
 }
