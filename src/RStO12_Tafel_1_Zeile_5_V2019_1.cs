@@ -70,13 +70,10 @@ namespace Subassembly {
 
         // The assembly names are dynamically added according to the actual Subassembly implementation
 				// Those assemblies are referenced by the Subassembly implementation
-        string assemblyOfNetFramework_System_Windows_Forms = "System.Windows.Forms.dll";
-				string assemblyOfNetFramework_CSharp = "Microsoft.CSharp.dll";
-				string assemblyOfNetFramework_System = "System.dll";
         string[] assembliesToReference = new string[] { 
-                assemblyOfNetFramework_System_Windows_Forms, 
-								assemblyOfNetFramework_CSharp,
-								assemblyOfNetFramework_System };
+                "System.Windows.Forms.dll", 
+								"Microsoft.CSharp.dll",
+								"System.dll" };
 
         // The old dll is removed before compiling. Once it has been loaded into the process, the
         // file is locked until the process ends.
